@@ -59,7 +59,7 @@ namespace Updater
             })
             { IsBackground = true };
 
-            worker.Start();
+            progressForm.Shown += (s, e) => worker.Start();
 
             // Run the form's message loop on main thread — this keeps the window visible
             Application.Run(progressForm);
