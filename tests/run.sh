@@ -19,8 +19,15 @@ new_case() {
     cp src/bin/Release/net48/Updater.exe "$T/"
     LOCAL=$T/app/SampleApp.exe REMOTE=$T/share/SampleApp.exe
 }
-# Run from the repo, not from $T; exit 124 means the window never closed.
-run_updater() { timeout 20 xvfb-run -a mono "$T/Updater.exe" "$@"; RC=$?; }
+# Run from the repo, not from $T; exit 124 means the window never closed. About one start in
+# 500 here, Mono cannot open the fresh Xvfb display before Updater does anything: that start is
+# tried again (a hang is not).
+run_updater() {
+    for _ in 1 2; do
+        timeout 20 xvfb-run -a mono "$T/Updater.exe" "$@" >"$T/out" 2>&1; RC=$?
+        grep -q "Could not open display" "$T/out" || break
+    done
+}
 logged() { grep -qF "$1" "$T/Updater.log" 2>/dev/null; }
 app_files() { [ "$(cd "$T/app" && LC_ALL=C ls | tr '\n' ' ')" = "$1" ]; }
 # Waits up to 5 s for SampleApp to report version $1, started in app/.
@@ -35,7 +42,7 @@ check() {
     if "$2"; then
         echo "PASS $1"; passed=$((passed + 1))
     else
-        echo "FAIL $1 (exit $RC)"; sed 's/^/    /' "$T/Updater.log" 2>/dev/null; failed=$((failed + 1))
+        echo "FAIL $1 (exit $RC)"; sed 's/^/    /' "$T/Updater.log" "$T/out" 2>/dev/null; failed=$((failed + 1))
     fi
 }
 
